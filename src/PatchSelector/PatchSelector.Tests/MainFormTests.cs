@@ -11,19 +11,19 @@ namespace PatchSelector.Tests
 	public class MainFormTests : IDisposable
 	{
 		private String			   m_dir = Path.Combine(Path.GetTempPath(), "PatchSelectorTests-" + Guid.NewGuid());
+		private String[]		   m_bug42 = {
+			"// Bug 42: crash on an empty list",
+			"// START OF PATCH 42",
+			"#if PATCH_BUG_42 == PATCH_BUG_DEFINEPATCH",
+			"void Fix42() { }",
+			"//PATCH_INSTALLER_42()",
+			"#endif",
+			"// END OF PATCH 42" };
 
 		public MainFormTests()
 		{
 			Directory.CreateDirectory(Path.Combine(m_dir, "sub"));
-			File.WriteAllText(Path.Combine(m_dir, "a.cpp"), String.Join("\n",
-				"#include \"a.h\"",
-				"// Bug 42: crash on an empty list",
-				"// START OF PATCH 42",
-				"#if PATCH_BUG_42 == PATCH_BUG_DEFINEPATCH",
-				"void Fix42() { }",
-				"//PATCH_INSTALLER_42()",
-				"#endif",
-				"// END OF PATCH 42",
+			File.WriteAllText(Path.Combine(m_dir, "a.cpp"), "#include \"a.h\"\n" + String.Join("\n", m_bug42) + "\n" + String.Join("\n",
 				"int a;",
 				"// START OF PATCH 99",
 				"void NotAPatch() { }",
@@ -109,15 +109,7 @@ namespace PatchSelector.Tests
 			using(MainForm form = Open())
 			{
 				Bugs(form).SelectedIndex = 1;
-				Assert.Equal(String.Join("\n",
-					"// Bug 42: crash on an empty list",
-					"// START OF PATCH 42",
-					"#if PATCH_BUG_42 == PATCH_BUG_DEFINEPATCH",
-					"void Fix42() { }",
-					"//PATCH_INSTALLER_42()",
-					"#endif",
-					"// END OF PATCH 42",
-					""), form.Controls["richTextBoxBug"].Text);
+				Assert.Equal(String.Join("\n", m_bug42) + "\n", form.Controls["richTextBoxBug"].Text);
 			}
 		}
 
