@@ -22,6 +22,8 @@ namespace PatchSelector.Tests
 
 		public MainFormTests()
 		{
+			// As under the .NET debugger: a control touched from the scan's worker thread throws.
+			Control.CheckForIllegalCrossThreadCalls = true;
 			Directory.CreateDirectory(Path.Combine(m_dir, "sub"));
 			File.WriteAllText(Path.Combine(m_dir, "a.cpp"), "#include \"a.h\"\n" + String.Join("\n", m_bug42) + "\n" + String.Join("\n",
 				"int a;",
@@ -29,14 +31,20 @@ namespace PatchSelector.Tests
 				"void NotAPatch() { }",
 				"// END OF PATCH 99",
 				"int b;"));
-			File.WriteAllText(Path.Combine(m_dir, "sub", "b.cpp"), String.Join("\n",
+			// Bug 42 again, and a marker with no number, must not cost the rest of the file; bug 7 ends it.
+			File.WriteAllText(Path.Combine(m_dir, "sub", "b.cpp"), String.Join("\n", m_bug42) + "\n" + String.Join("\n",
+				"int x;",
+				"// START OF PATCH 1",
+				"#if PATCH_BUG_ == PATCH_BUG_DEFINEPATCH",
+				"#endif",
+				"// END OF PATCH 1",
+				"int y;",
 				"// START OF PATCH 7",
 				"#if PATCH_BUG_7 == PATCH_BUG_DEFINEPATCH",
 				"void Fix7() { }",
 				"//PATCH_INSTALLER_7()",
 				"#endif",
-				"// END OF PATCH 7",
-				"int c;"));
+				"// END OF PATCH 7"));
 			File.WriteAllText(Path.Combine(m_dir, "sub", "c.h"), String.Join("\n",
 				"// START OF PATCH 5",
 				"#if PATCH_BUG_5 == PATCH_BUG_DEFINEPATCH",
@@ -67,18 +75,7 @@ namespace PatchSelector.Tests
 			return (CheckedListBox)form.Controls["checkedListBoxBugs"];
 		}
 
-		[Fact]
-		public void ScanListsEveryCppPatchInBugOrder()
-		{
-			using(MainForm form = Open())
-			{
-				Assert.Equal(new Object[] { "Bug 7", "Bug 42" }, Bugs(form).Items.Cast<Object>());
-				Assert.Equal("Done", ((StatusBar)form.Controls["statusBar1"]).Panels[0].Text);
-			}
-		}
-
-		[Fact]
-		public void UnknownOptionShowsUsage()
+		private static String MessageBoxCaption(Action action)
 		{
 			String caption				  = null;
 			Timer timer					  = new Timer();
@@ -96,11 +93,29 @@ namespace PatchSelector.Tests
 				}
 			};
 			timer.Start();
-			using(MainForm form = new MainForm(new String[] { "-bogus" }))
+			action();
+			timer.Stop();
+			return caption;
+		}
+
+		[Fact]
+		public void ScanListsEveryCppPatchInBugOrder()
+		{
+			using(MainForm form = Open())
 			{
-				timer.Stop();
-				Assert.Equal("Usage", caption);
+				Assert.Equal(new Object[] { "Bug 7", "Bug 42" }, Bugs(form).Items.Cast<Object>());
+				Assert.Equal("Done", ((StatusBar)form.Controls["statusBar1"]).Panels[0].Text);
+				// The scan has closed every file it read.
+				File.Open(Path.Combine(m_dir, "a.cpp"), FileMode.Open, FileAccess.Write, FileShare.None).Close();
 			}
+		}
+
+		[Theory]
+		[InlineData("-bogus")]
+		[InlineData("-dir")]
+		public void UnknownOptionShowsUsage(String option)
+		{
+			Assert.Equal("Usage", MessageBoxCaption(delegate { new MainForm(new String[] { option }).Dispose(); }));
 		}
 
 		[Fact]
@@ -121,7 +136,9 @@ namespace PatchSelector.Tests
 			{
 				Bugs(form).SetItemChecked(0, true);
 				Bugs(form).SetItemChecked(1, true);
-				typeof(MainForm).GetMethod("GeneratePatch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new Object[] { file });
+				MethodInfo generatePatch	  = typeof(MainForm).GetMethod("GeneratePatch", BindingFlags.Instance | BindingFlags.NonPublic);
+				generatePatch.Invoke(form, new Object[] { file });
+				Assert.Equal("Save Patch", MessageBoxCaption(delegate { generatePatch.Invoke(form, new Object[] { Path.Combine(m_dir, "missing", "patch.cpp") }); }));
 			}
 			String rule					  = "//////////////////////////////////////////////////////////////////////";
 			Assert.Equal(new String[] {

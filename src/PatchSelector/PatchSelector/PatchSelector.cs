@@ -46,7 +46,7 @@ namespace PatchSelector
 			for(int i = 0; i < args.Length; i++)
 			{
 				String opt = args[i].ToLower();
-				if(opt == "-dir")
+				if(opt == "-dir" && i + 1 < args.Length)
 				{
 					m_option_rootDir = args[++i];
 				}
@@ -257,7 +257,7 @@ namespace PatchSelector
 				{
 					this.ParseDirRecurse(new DirectoryInfo(dir));
 				}
-				statusBarPanel_Directory.Text          = "Done";
+				this.BeginInvoke(new SingleCallback(delegate { statusBarPanel_Directory.Text = "Done"; }));
 			}
 			catch
 			{
@@ -265,11 +265,11 @@ namespace PatchSelector
 
 			m_worker = null;
 
-			this.Invoke(new SingleCallback(this.ParseDirDone));
+			this.BeginInvoke(new SingleCallback(this.ParseDirDone));
 		}
 		private void ParseDirRecurse(DirectoryInfo di)
 		{
-			statusBarPanel_Directory.Text = String.Format("Checking directory {0}", di.FullName);
+			this.BeginInvoke(new SingleCallback(delegate { statusBarPanel_Directory.Text = String.Format("Checking directory {0}", di.FullName); }));
 			foreach(FileInfo fi in di.GetFiles())
 			{
 				if(fi.Extension == ".cpp")
@@ -287,7 +287,7 @@ namespace PatchSelector
 		void ProcessFile(FileInfo fi)
 		{
 			Regex rx		  = new Regex(@"\#if PATCH_BUG_([0-9]*) == PATCH_BUG_DEFINEPATCH", RegexOptions.IgnoreCase);
-			statusBarPanel_Directory.Text = String.Format("Checking file {0}", fi.FullName);
+			this.BeginInvoke(new SingleCallback(delegate { statusBarPanel_Directory.Text = String.Format("Checking file {0}", fi.FullName); }));
 
 			try
 			{
@@ -299,7 +299,8 @@ namespace PatchSelector
 				bool		 isEndOfPatch		  = false;
 				int			 bugNumber			  = 0;
 
-				while((line = reader.ReadLine()) != null)
+				// At the end of the file, one empty line stores a patch that ends on its last line.
+				while((line = reader.ReadLine() ?? (isEndOfPatch && !isPatch ? "" : null)) != null)
 				{
 					if(line.StartsWith("// START OF PATCH "))
 					{
@@ -319,7 +320,7 @@ namespace PatchSelector
 					if(rx.IsMatch(line))
 					{
 						GroupCollection g		  = rx.Match(line).Groups;
-						bugNumber				  = int.Parse(g[1].Value);
+						int.TryParse(g[1].Value, out bugNumber);
 					}
 
 					if(isPatch || isComment)
@@ -334,7 +335,7 @@ namespace PatchSelector
 							patch.m_bugNumber	  = bugNumber;
 							patch.m_lines		  = lines;
 							lines				  = new ArrayList();
-							m_patches.Add(bugNumber, patch);
+							m_patches[bugNumber]	  = patch;
 							isEndOfPatch		  = false;
 							bugNumber			  = 0;
 						}
@@ -344,6 +345,7 @@ namespace PatchSelector
 						}
 					}
 				}
+				reader.Close();
 			}
 			catch
 			{
@@ -430,8 +432,9 @@ namespace PatchSelector
 				writer.WriteLine("}");
 				writer.Close();
 			}
-			catch
+			catch(Exception e)
 			{
+				MessageBox.Show(e.Message, "Save Patch");
 			}
 		}
 
