@@ -291,8 +291,7 @@ namespace PatchSelector
 
 			try
 			{
-				FileStream	 fileStream  = File.Open(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-				StreamReader reader					  = new StreamReader((Stream)fileStream);
+				StreamReader reader				  = new StreamReader(File.Open(fi.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
 				String		 line;
 				ArrayList	 lines				  = new ArrayList();
 				bool		 isPatch			  = false;
@@ -319,8 +318,7 @@ namespace PatchSelector
 					bool isComment			  = line.StartsWith("//");
 					if(rx.IsMatch(line))
 					{
-						GroupCollection g		  = rx.Match(line).Groups;
-						int.TryParse(g[1].Value, out bugNumber);
+						int.TryParse(rx.Match(line).Groups[1].Value, out bugNumber);
 					}
 
 					if(isPatch || isComment)
