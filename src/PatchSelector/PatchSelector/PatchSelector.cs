@@ -355,9 +355,9 @@ namespace PatchSelector
 			try
 			{
 				StreamWriter writer					  = new StreamWriter(new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None));
-				foreach(int selectedIndex in checkedListBoxBugs.CheckedIndices)
+				foreach(int checkedIndex in checkedListBoxBugs.CheckedIndices)
 				{
-					Patch patch						  = (Patch)m_patches.GetByIndex(selectedIndex);
+					Patch patch						  = (Patch)m_patches.GetByIndex(checkedIndex);
 					String[] lines					  = (String[])patch.m_lines.ToArray(typeof(String));
 					int start						  = 0;
 					int end							  = lines.Length;
@@ -415,9 +415,9 @@ namespace PatchSelector
 				writer.WriteLine("extern \"C\" {");
 				writer.WriteLine("void Patch_Installer()");
 				writer.WriteLine("{");
-				foreach(int selectedIndex in checkedListBoxBugs.CheckedIndices)
+				foreach(int checkedIndex in checkedListBoxBugs.CheckedIndices)
 				{
-					Patch patch						  = (Patch)m_patches.GetByIndex(selectedIndex);
+					Patch patch						  = (Patch)m_patches.GetByIndex(checkedIndex);
 					foreach(String line in patch.m_lines)
 					{
 						if(line.StartsWith("//PATCH_INSTALLER"))
